@@ -21,7 +21,7 @@ namespace Tool.AutoUpdate
         /// <param name="extractPath"></param>
         internal static void Decompression(string zipPath, string extractPath)
         {
-            var basePath = Path.GetFullPath(extractPath + @"\");
+            var basePath = Path.GetFullPath(extractPath + Path.DirectorySeparatorChar);
             if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
                 basePath += Path.DirectorySeparatorChar;
             using (var archive = ZipFile.Open(zipPath, ZipArchiveMode.Read))
@@ -32,14 +32,14 @@ namespace Tool.AutoUpdate
                         if (entry.FullName.EndsWith(Sts.Jc, StringComparison.OrdinalIgnoreCase) &&
                             File.Exists(Config.Root + Sts.Zd))
                         {
-                            var path = Path.GetFullPath(extractPath + @"\Tem" + entry.FullName);
+                            var path = Path.GetFullPath(extractPath + Path.DirectorySeparatorChar + "Tem" + entry.FullName);
                             if (!IsInsideFolder(path, basePath))
                                 continue;
                             entry.ExtractToFile(path, true);
                         }
                         else
                         {
-                            var path = Path.GetFullPath(extractPath + @"\" + entry.FullName);
+                            var path = Path.GetFullPath(extractPath + Path.DirectorySeparatorChar + entry.FullName);
                             if (!IsInsideFolder(path, basePath))
                                 continue;
                             entry.ExtractToFile(path, true);
