@@ -35,6 +35,7 @@ namespace Tool.AutoUpdate
                             var path = Path.GetFullPath(extractPath + Path.DirectorySeparatorChar + "Tem" + entry.FullName);
                             if (!IsInsideFolder(path, basePath))
                                 continue;
+                            Directory.CreateDirectory(Path.GetDirectoryName(path));
                             entry.ExtractToFile(path, true);
                         }
                         else
@@ -42,6 +43,7 @@ namespace Tool.AutoUpdate
                             var path = Path.GetFullPath(extractPath + Path.DirectorySeparatorChar + entry.FullName);
                             if (!IsInsideFolder(path, basePath))
                                 continue;
+                            Directory.CreateDirectory(Path.GetDirectoryName(path));
                             entry.ExtractToFile(path, true);
                         }
                     }
@@ -71,7 +73,8 @@ namespace Tool.AutoUpdate
         {
             try
             {
-                var response = new HttpClient().GetAsync(url).Result;
+                using var client = new HttpClient();
+                using var response = client.GetAsync(url).Result;
                 if (!response.IsSuccessStatusCode)
                     return null;
 
@@ -182,13 +185,14 @@ namespace Tool.AutoUpdate
                         fs.Write(buffer, 0, length);
                         //计算进度条的百分比
                         var percent = (int)((float)current / fileTotalLength * 100);
-                        action?.Invoke(percent);
+                        if (fileTotalLength > 0)
+                            action?.Invoke(percent);
                     }
                 }
             }
             catch (Exception)
             {
-                // ignored
+                return false;
             }
             finally
             {

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tool.AutoUpdate.Tests
@@ -74,12 +77,26 @@ namespace Tool.AutoUpdate.Tests
         }
 
         [Fact]
-        public void DownloadFile_NotFound_ReturnsFalse()
+        public void DownloadFile_NotFoundOrCutOff_ReturnsFalse()
         {
             using (var server = new TestServer())
             {
                 Assert.False(Utility.DownloadFile(server.Url + "/p.zip", Path.Combine(NewFolder(), "p.zip"), null));
             }
+
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            Task.Run(() =>
+            {
+                using (var client = tcp.AcceptTcpClient())
+                {
+                    client.GetStream().Read(new byte[4096]);
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 9\r\n\r\nabc"));
+                }
+            });
+
+            Assert.False(Utility.DownloadFile($"http://{tcp.LocalEndpoint}/p.zip", Path.Combine(NewFolder(), "p.zip"), null));
+            tcp.Stop();
         }
 
         [Fact]
@@ -105,9 +122,10 @@ namespace Tool.AutoUpdate.Tests
         {
             var target = NewFolder();
 
-            Utility.Decompression(Zip("a.txt"), target);
+            Utility.Decompression(Zip("a.txt", "lib/b.txt"), target);
 
             Assert.Equal("a.txt", File.ReadAllText(Path.Combine(target, "a.txt")));
+            Assert.Equal("lib/b.txt", File.ReadAllText(Path.Combine(target, "lib", "b.txt")));
         }
 
         [Fact]
