@@ -27,10 +27,10 @@ namespace Tool.AutoUpdate
             using (var archive = ZipFile.Open(zipPath, ZipArchiveMode.Read))
             {
                 foreach (var entry in archive.Entries)
-                    if (!entry.FullName.EndsWith(Sts.Zv, StringComparison.OrdinalIgnoreCase))
+                    if (!entry.FullName.EndsWith(Constants.FolderSuffix, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (entry.FullName.EndsWith(Sts.Jc, StringComparison.OrdinalIgnoreCase) &&
-                            File.Exists(Config.Root + Sts.Zd))
+                        if (entry.FullName.EndsWith(Constants.UpdaterFile, StringComparison.OrdinalIgnoreCase) &&
+                            File.Exists(Config.Root + Constants.UpdaterFile))
                         {
                             var path = Path.GetFullPath(extractPath + Path.DirectorySeparatorChar + "Tem" + entry.FullName);
                             if (!IsInsideFolder(path, basePath))
@@ -59,7 +59,7 @@ namespace Tool.AutoUpdate
         internal static Upgrade GetHtml(ParamModel param)
         {
             foreach (var url in param.Domains.Select(p =>
-                $"{p.TrimEnd('\\', '/')}{Sts.Lp}{param.Version}"))
+                $"{p.TrimEnd('\\', '/')}{Constants.UpgradeQuery}{param.Version}"))
             {
                 var html = GetHtmlNext(url);
                 if (html != null)

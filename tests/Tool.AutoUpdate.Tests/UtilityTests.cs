@@ -132,7 +132,7 @@ namespace Tool.AutoUpdate.Tests
         public void Decompression_SkipsFoldersAndOutsideEntries_RenamesOwnFile()
         {
             var target = Directory.CreateDirectory(Path.Combine(NewFolder(), "app")).FullName;
-            Assert.True(File.Exists(Config.Root + Sts.Zd));
+            Assert.True(File.Exists(Config.Root + Constants.UpdaterFile));
 
             Utility.Decompression(Zip("sub/", "Tool.AutoUpdate.dll", "../x"), target);
 
