@@ -19,7 +19,7 @@ namespace Tool.AutoUpdate
             }
 
             var param = new ParamModel { Version = decimal.Parse(args[0]), Domains = args.Skip(1).ToList() };
-            var upgrade = Utility.GetHtml(param);
+            var upgrade = Utility.GetUpgrade(param);
             if (upgrade == null || upgrade.Version <= param.Version)
             {
                 Console.WriteLine("Up to date.");

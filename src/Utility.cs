@@ -56,20 +56,20 @@ namespace Tool.AutoUpdate
                    path.Length > basePath.Length;
         }
 
-        internal static Upgrade GetHtml(ParamModel param)
+        internal static Upgrade GetUpgrade(ParamModel param)
         {
             foreach (var url in param.Domains.Select(p =>
                 $"{p.TrimEnd('\\', '/')}{Constants.UpgradeQuery}{param.Version}"))
             {
-                var html = GetHtmlNext(url);
-                if (html != null)
-                    return html;
+                var upgrade = GetUpgradeFrom(url);
+                if (upgrade != null)
+                    return upgrade;
             }
 
             return null;
         }
 
-        private static Upgrade GetHtmlNext(string url)
+        private static Upgrade GetUpgradeFrom(string url)
         {
             try
             {

@@ -31,7 +31,7 @@ namespace Tool.AutoUpdate.Tests
         }
 
         [Fact]
-        public void GetHtml_ReadsUpgradeFromFirstDomainThatAnswers()
+        public void GetUpgrade_ReadsUpgradeFromFirstDomainThatAnswers()
         {
             var dead = new TestServer();
             dead.Dispose();
@@ -41,20 +41,20 @@ namespace Tool.AutoUpdate.Tests
                     Encoding.UTF8.GetBytes("<Upgrade><Version>2.5</Version><Url>u</Url><Md5>m</Md5></Upgrade>");
                 var domains = new List<string> { dead.Url, server.Url + "/a", server.Url + "/b/" };
 
-                var upgrade = Utility.GetHtml(new ParamModel { Version = 1.5m, Domains = domains });
+                var upgrade = Utility.GetUpgrade(new ParamModel { Version = 1.5m, Domains = domains });
 
                 Assert.Equal((2.5m, "u", "m"), (upgrade.Version, upgrade.Url, upgrade.Md5));
             }
         }
 
         [Fact]
-        public void GetHtml_ReplyWithoutUpgrade_ReturnsNull()
+        public void GetUpgrade_ReplyWithoutUpgrade_ReturnsNull()
         {
             using (var server = new TestServer())
             {
                 server.Files["/upgrade.xml?version=1"] = Encoding.UTF8.GetBytes("<Other><Version>2</Version></Other>");
 
-                Assert.Null(Utility.GetHtml(new ParamModel { Version = 1m, Domains = new List<string> { server.Url } }));
+                Assert.Null(Utility.GetUpgrade(new ParamModel { Version = 1m, Domains = new List<string> { server.Url } }));
             }
         }
 
