@@ -165,7 +165,7 @@ namespace Tool.AutoUpdate
             try
             {
                 //开始远程连接
-                var request = (HttpWebRequest)WebRequest.Create(url);
+                var request = WebRequest.Create(url);
                 response = (HttpWebResponse)request.GetResponse();
                 //获取文件长度
                 var fileTotalLength = response.ContentLength;
