@@ -25,7 +25,7 @@ namespace Tool.AutoUpdate.Tests
                 Assert.Equal(0, Program.Main(new[] { "1.0", server.Url }));
                 Assert.False(File.Exists(Config.Root + name));
 
-                Offer("2.0", "0" + md5.Substring(1));
+                Offer("2.0", new string('0', 32));
                 Assert.Equal(1, Program.Main(new[] { "1.0", server.Url }));
                 Assert.False(File.Exists(Config.Root + name));
 
